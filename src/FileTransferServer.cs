@@ -125,7 +125,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile
         public FileTransferServer(IFileStorageManager fileStorageManager, IGuid guid = null)
         {
             _fileStorageManager = fileStorageManager;
-            _guid = guid;
+            _guid = guid ?? new GuidGenerator();
         }
         #endregion
 
@@ -171,7 +171,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile
             var fileInfo = new TransferFileInfo(filename, null, null, BinaryFileUploadType.Unknown);
             fileSize = fileInfo.FileSize;
             var sSessionID = _guid.NewGuid().ToString();
-            var fileRecord = new FileRecord(sSessionID, filename, fileInfo);
+            var fileRecord = new FileRecord(sSessionID, filename, fileInfo, false);
             _readerHashSync.AcquireWriterLock(60000);
             try
             {

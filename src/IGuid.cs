@@ -1,0 +1,17 @@
+using System;
+
+namespace PELDEBEX.ServerCluster.BinaryFile
+{
+    public interface IGuid
+    {
+        Guid NewGuid();
+    }
+
+    public class GuidGenerator : IGuid
+    {
+        public Guid NewGuid()
+        {
+            return Guid.NewGuid();
+        }
+    }
+}
