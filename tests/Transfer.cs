@@ -45,10 +45,14 @@ namespace PELDEBEX.ServerCluster.Tests
             }
         }
 
-        public static string OpenWrite(IFileTransferServer server, byte[] bytes, int id, out long offset)
+        public static TransferFileInfo Info(int id)
         {
-            var info = new TransferFileInfo("upload.bin", null, null, BinaryFileUploadType.Unknown) { Id = id };
-            var sessionId = server.OpenWriteFile(info, out offset);
+            return new TransferFileInfo("upload.bin", null, null, BinaryFileUploadType.Unknown) { Id = id };
+        }
+
+        public static string Upload(IFileTransferServer server, byte[] bytes, int id)
+        {
+            var sessionId = server.OpenWriteFile(Info(id), out var offset);
             Write(server, sessionId, bytes, offset, bytes.Length);
             return sessionId;
         }
