@@ -14,5 +14,10 @@ namespace PELDEBEX.Utils.Common
         {
             return System.Runtime.Remoting.Messaging.CallContext.GetData(key);
         }
+
+        public static void SetData(string key, object data)
+        {
+            System.Runtime.Remoting.Messaging.CallContext.SetData(key, data);
+        }
     }
 }
