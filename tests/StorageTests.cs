@@ -84,13 +84,14 @@ namespace PELDEBEX.ServerCluster.Tests
         {
             var server = NewServer();
             var first = server.CloseWriteFile(Transfer.Upload(server, _bytes, 7));
-            var second = server.CloseWriteFile(Transfer.Upload(server, Transfer.RandomBytes(10), 8));
+            var otherBytes = Transfer.RandomBytes(10);
+            var second = server.CloseWriteFile(Transfer.Upload(server, otherBytes, 8));
             var zip = server.CompressFiles(new[] { server.GetPath(first), server.GetPath(second) });
 
             var otherServer = NewServer();
             otherServer.DecompressFiles(zip);
             Assert.Equal(_bytes, File.ReadAllBytes(otherServer.GetPath(first)));
-            Assert.Equal(Transfer.RandomBytes(10), File.ReadAllBytes(otherServer.GetPath(second)));
+            Assert.Equal(otherBytes, File.ReadAllBytes(otherServer.GetPath(second)));
         }
     }
 }
