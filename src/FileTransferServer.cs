@@ -204,8 +204,11 @@ namespace PELDEBEX.ServerCluster.BinaryFile
                     throw new InvalidParameterException(Translation.FileOpenedForSessionNotFound + fileId + Translation.Try);
                 }
 
-                if (fileRecord.FileStream.Position != offset)
-                    fileRecord.FileStream.Seek(offset, SeekOrigin.Begin);
+                lock (fileRecord)
+                {
+                    if (fileRecord.FileStream.Position != offset)
+                        fileRecord.FileStream.Seek(offset, SeekOrigin.Begin);
+                }
             }
             finally
             {
@@ -240,42 +243,28 @@ namespace PELDEBEX.ServerCluster.BinaryFile
                 _readerHashSync.ReleaseWriterLock();
             }
 
-            if (fileRecord.FileStream.Position != offset)
-                fileRecord.FileStream.Seek(offset, SeekOrigin.Begin);
-
             ObjectPoolObjectWrapper<DataObj> pooledData = null;
             using (TimedLock.Lock(_fileCache))
             {
-                // Nếu đọc dữ liệu theo cách trả ra một bộ đệm dưới dạng hàm trả về (return)
-                // thì phải sử dụng bộ đệm được lưu từ trước
-                if (_fileCache.TryGetValue(fileId, out var fileCacheInfo))
-                {
-                    fileCacheInfo.SetLastUsed(DateTime.Now);
-                    pooledData = fileCacheInfo.GetBuffer();
-
-                    // Nếu kích thước bộ đệm lấy ra không đủ để chứa dữ liệu thì giải phóng bộ đệm ngay
-                    if (pooledData.Resource.Size != size)
-                    {
-                        pooledData.Dispose();
-                        pooledData = null;
-                        _fileCache.Remove(fileId);
-                    }
-                }
-
-                // Lấy bộ đệm mới và lưu giá trị cho lần đọc tiếp theo
-                // (giả sử ứng dụng client vẫn đọc theo từng chunk có cùng kích thước)
-                if (pooledData == null)
-                {
-                    pooledData = BufferPoolManager.Instance.GetObject(size);
-                    var entry = new CacheEntry();
-                    entry.SetLastUsed(DateTime.Now);
-                    entry.SetBuffer(pooledData);
-                    _fileCache[fileId] = entry;
-                }
+                // Each read fills a buffer of its own: the one handed out before may still be read
+                // by a caller on another thread, or be on its way to it, so it is neither filled
+                // again nor handed back to the pool here. The newest is kept, and released when the
+                // file is closed or left idle.
+                pooledData = BufferPoolManager.Instance.GetObject(size);
+                var entry = new CacheEntry();
+                entry.SetLastUsed(DateTime.Now);
+                entry.SetBuffer(pooledData);
+                _fileCache[fileId] = entry;
             }
 
-            readBytes = pooledData.Resource.ReadFromStream(fileRecord.FileStream, size);
-            isComplete = fileRecord.FileStream.Position == fileRecord.FileStream.Length;
+            lock (fileRecord)
+            {
+                if (fileRecord.FileStream.Position != offset)
+                    fileRecord.FileStream.Seek(offset, SeekOrigin.Begin);
+
+                readBytes = pooledData.Resource.ReadFromStream(fileRecord.FileStream, size);
+                isComplete = fileRecord.FileStream.Position == fileRecord.FileStream.Length;
+            }
 
             return pooledData.Resource;
         }
@@ -415,7 +404,8 @@ namespace PELDEBEX.ServerCluster.BinaryFile
                 {
                     try
                     {
-                        _syncReferencedFilenamesHash.Remove(transferFileInfo.Id);
+                        _syncReferencedFilenames.AcquireWriterLock(60000);
+                        _syncReferencedFilenamesHash.Remove(sFileKey);
                     }
                     finally
                     {
@@ -430,6 +420,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile
                 {
                     try
                     {
+                        _writerHashSync.AcquireWriterLock(60000);
                         _writerHash.Remove(sSessionId);
                     }
                     finally
@@ -460,13 +451,22 @@ namespace PELDEBEX.ServerCluster.BinaryFile
                 _writerHashSync.ReleaseReaderLock();
             }
 
-            if (fileRecord.FileStream.Position != offset)
-                fileRecord.FileStream.Seek(offset, SeekOrigin.Begin);
+            lock (fileRecord)
+            {
+                if (fileRecord.FileStream.Position != offset)
+                    fileRecord.FileStream.Seek(offset, SeekOrigin.Begin);
 
-            fileRecord.FileStream.Lock(offset, count);
-            buffer.WriteToStream(fileRecord.FileStream, count);
-            fileRecord.FileStream.Unlock(offset, count);
-            fileRecord.WriteOffset = offset + count;
+                fileRecord.FileStream.Lock(offset, count);
+                try
+                {
+                    buffer.WriteToStream(fileRecord.FileStream, count);
+                }
+                finally
+                {
+                    fileRecord.FileStream.Unlock(offset, count);
+                }
+                fileRecord.WriteOffset = offset + count;
+            }
         }
 
         public Guid CloseWriteFile(string fileId)
@@ -556,7 +556,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile
                 _syncReferencedFilenames.AcquireWriterLock(60000);
                 try
                 {
-                    _syncReferencedFilenamesHash.Remove(fileRecord.TransferFileInfo.Id);
+                    _syncReferencedFilenamesHash.Remove(string.Format(Translation.FileKey, CallContext.GetData(CallContext.ClientIPAddressKey), fileRecord.TransferFileInfo.Id));
                 }
                 finally
                 {

@@ -17,6 +17,15 @@ namespace PELDEBEX.ServerCluster.Tests
             return bytes;
         }
 
+        public static byte[] ReadChunk(IFileTransferServer server, string sessionId, long offset, int chunkSize)
+        {
+            using (var received = new MemoryStream())
+            {
+                server.ReadChunk(sessionId, offset, chunkSize, out _, out var readBytes).WriteToStream(received, readBytes);
+                return received.ToArray();
+            }
+        }
+
         public static byte[] ReadToEnd(IFileTransferServer server, string sessionId, long offset = 0, int chunkSize = 1000)
         {
             using (var received = new MemoryStream())
