@@ -335,11 +335,11 @@ namespace PELDEBEX.ServerCluster.BinaryFile
 
         public string OpenWriteFile(TransferFileInfo transferFileInfo, out long offset)
         {
-            var _clientIP = (IPAddress)CallContext.GetData(CallContext.ClientIPAddressKey);
-            _logger.LogDebug(Translation.OpenWriteFileWithTransferInfo, transferFileInfo.Id, _clientIP);
+            var clientIP = (IPAddress)CallContext.GetData(CallContext.ClientIPAddressKey);
+            _logger.LogDebug(Translation.OpenWriteFileWithTransferInfo, transferFileInfo.Id, clientIP);
             if (_fileStorageManager == null)
                 throw new NotSupportedException(MethodBase.GetCurrentMethod().Name + Translation.IsNotSupported);
-            string sFileKey = string.Format(Translation.FileKey, _clientIP, transferFileInfo.Id);
+            string sFileKey = string.Format(Translation.FileKey, clientIP, transferFileInfo.Id);
             string sSessionId = null;
             offset = 0;
 
@@ -377,11 +377,11 @@ namespace PELDEBEX.ServerCluster.BinaryFile
                 {
                     _syncReferencedFilenames.ReleaseWriterLock();
                 }
-                _logger.LogDebug(Translation.OpenNewSessionForFileWithTransferInfo, transferFileInfo.Id, _clientIP, sSessionId);
+                _logger.LogDebug(Translation.OpenNewSessionForFileWithTransferInfo, transferFileInfo.Id, clientIP, sSessionId);
 
                 var filename = _fileStorageManager.GetFilename(transferFileInfo);
                 var fileRecord = new FileRecord(sSessionId, filename, transferFileInfo, true);
-                _logger.LogDebug(Translation.CreateNewTempFileForTransferFileAndTransferInfo, transferFileInfo.Id, _clientIP, filename);
+                _logger.LogDebug(Translation.CreateNewTempFileForTransferFileAndTransferInfo, transferFileInfo.Id, clientIP, filename);
                 try
                 {
 
@@ -397,7 +397,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, string.Format(Translation.OpenWriteFilefailWithTransferInfo, transferFileInfo.Id, _clientIP));
+                _logger.LogError(ex, string.Format(Translation.OpenWriteFilefailWithTransferInfo, transferFileInfo.Id, clientIP));
 
                 // Clean up possible failed session record
                 if (transferFileInfo.Id != -1)
