@@ -81,7 +81,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile
 
         #endregion Members
 
-        #region Contructor
+        #region Constructor
 
         static FileTransferServer()
         {
@@ -112,7 +112,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile
                 }
                 catch (Exception exception)
                 {
-                    _logger.LogError(exception, Translation.GetFailedToCleanupFileCache);
+                    _logger.LogError(exception, Translation.FailedToCleanupFileCache);
                 }                
 
                 Thread.Sleep(TimeSpan.FromSeconds(10));
@@ -232,7 +232,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile
                 fileRecord = _readerHash[fileId] as FileRecord;
                 if (fileRecord == null)
                 {
-                    _logger.LogError(Translation.ReadChunkStartFailWitSession, fileId);
+                    _logger.LogError(Translation.ReadChunkStartFailWithSession, fileId);
                     throw new InvalidParameterException(Translation.FileOpenedForSessionNotFound + fileId + Translation.Try);
                 }
 
@@ -271,7 +271,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile
 
         public void CloseReadFile(string fileId, bool deleteFileAfterClose)
         {
-            _logger.LogDebug(Translation.CloseFileSTatrt, fileId);
+            _logger.LogDebug(Translation.CloseFileStart, fileId);
             if (string.IsNullOrEmpty(fileId))
             {
                 _logger.LogDebug(Translation.CloseFileStartWithoutFileID);
@@ -295,7 +295,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile
                 fileRecord = _readerHash[fileId] as FileRecord;
                 if (fileRecord == null)
                 {
-                    _logger.LogError(Translation.ReadChunkStartFailWitSession, fileId);
+                    _logger.LogError(Translation.ReadChunkStartFailWithSession, fileId);
                     throw new InvalidParameterException(Translation.FileOpenedForSessionNotFound + fileId + Translation.Try);
                 }
             }
@@ -397,7 +397,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, string.Format(Translation.OpenWriteFilefailWithTransferInfo, transferFileInfo.Id, clientIP));
+                _logger.LogError(ex, string.Format(Translation.OpenWriteFileFailWithTransferInfo, transferFileInfo.Id, clientIP));
 
                 // Clean up possible failed session record
                 if (transferFileInfo.Id != -1)
@@ -506,7 +506,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile
             }
             catch (Exception exception)
             {
-                _logger.LogError(exception, Translation.CloseWriteTempFileFailfor + fileId + Translation.TryAndContactAdmin);
+                _logger.LogError(exception, Translation.CloseWriteTempFileFailFor + fileId + Translation.TryAndContactAdmin);
                 throw;
             }
         }
@@ -613,7 +613,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile
             }
             catch (Exception exception)
             {
-                _logger.LogError(exception, Translation.DepotFilefail + serverFileName);
+                _logger.LogError(exception, Translation.DepotFileFail + serverFileName);
                 Disk.SafeDelete(serverFileName);
                 throw;
             }
