@@ -283,7 +283,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile
                 if (_fileCache.TryGetValue(fileId, out var fileCacheInfo))
                 {
                     fileCacheInfo.GetBuffer().Dispose();
-                    _ = _fileCache.Remove(fileId);
+                    _fileCache.Remove(fileId);
                 }
             }
             
